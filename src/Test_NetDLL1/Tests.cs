@@ -21,7 +21,7 @@ namespace Test_NetDLL1
             // "abcdef" copies 4 characters and reports 5.
             int ad = Math.Min(Marshal.ReadInt32(apResultLen) - 1, t.Length);
             Marshal.Copy(t.ToCharArray(), 0, apResult, ad);
-            Marshal.WriteByte(apResult, ad * 2, 0);
+            Marshal.WriteInt16(apResult, ad * 2, 0);
             Marshal.WriteInt32(apResultLen, ad + 1);
             return 0;            
         }        

@@ -67,9 +67,8 @@ namespace TextPipeAzure
             // slot is reserved for it, so capacity 10 copies at most 9 characters.
             int ad = Math.Min(Marshal.ReadInt32(aErrorMesgLen) - 1, sLastErrorMessage.Length);
             Marshal.Copy(sLastErrorMessage.ToCharArray(), 0, aErrorMsg, ad);
-            // Characters are UTF-16, so the terminator sits at byte offset ad*2; only its low byte
-            // is written here.
-            Marshal.WriteByte(aErrorMsg, ad * 2, 0);
+            // Characters are UTF-16, so the two-byte terminator sits at byte offset ad*2.
+            Marshal.WriteInt16(aErrorMsg, ad * 2, 0);
             // The length is written back as characters copied plus the terminator, so 9 copied
             // reports 10.
             Marshal.WriteInt32(aErrorMesgLen, ad + 1);

@@ -35,6 +35,8 @@ namespace DllTests
             Assert.Equal(line, printed);
         }
 
+        static void ErrorArrives() => Assert.True(SpinWait.SpinUntil(() => LastError().code != 0, 10000));
+
         static object Azure(string name, params object[] args) => Host.Call("TextPipeAzure", "Azure", name, args);
 
         static (int code, string message, int length) LastError(int capacity = 256)
@@ -76,6 +78,29 @@ namespace DllTests
         }
 
         [Fact]
+        public void BadConnectionStrings_GiveTheErrorsCode()
+        {
+            Azure("config", Host.Str(""), Host.Str(""));
+            Assert.NotEqual(0, Azure("connect"));
+            Assert.Contains("empty", LastError().message);
+            Assert.NotEqual(0, Azure("iot_connect", Host.Str("HostName=x")));
+            Assert.Contains("DeviceId", LastError().message);
+        }
+
+        [Fact]
+        public void SendsAfterDisconnect_Fail()
+        {
+            Azure("config", Host.Str($"Endpoint=sb://{address}/"), Host.Str("hub1"));
+            Azure("connect");
+            Assert.Equal(0, Azure("disconnect"));
+            Assert.NotEqual(0, Azure("send_message", Host.Str("late")));
+            Assert.NotEmpty(LastError().message);
+            Azure("config", Host.Str(""), Host.Str(""));
+            Assert.Equal(0, Azure("send_lots", 1));
+            ErrorArrives();
+        }
+
+        [Fact]
         public void IotSendMessage_ReachesTheHubUntilDisconnect()
         {
             Assert.Equal(0, Azure("iot_connect", Host.Str($"HostName={address};DeviceId=dev1;SharedAccessKey=a2V5")));
@@ -83,7 +108,7 @@ namespace DllTests
             Expect("/devices/dev1/messages/events temp 21");
             Assert.Equal(0, Azure("iot_disconnect"));
             Azure("iot_send_message", Host.Str("any"), Host.Str("late"));
-            Assert.True(SpinWait.SpinUntil(() => LastError().code != 0, 10000));
+            ErrorArrives();
         }
     }
 }

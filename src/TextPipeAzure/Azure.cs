@@ -96,9 +96,8 @@ namespace TextPipeAzure
         	InitLastError();
         	try
             {
-                // The returned task is not awaited, so only exceptions thrown before its first
-                // await reach this catch.
-                azure_connect();
+                // Waited for, so that any exception it raises reaches this catch.
+                azure_connect().GetAwaiter().GetResult();
             }
             catch (Exception e)
             {
@@ -137,7 +136,7 @@ namespace TextPipeAzure
         	InitLastError();
         	try
             {
-		        azure_SendMessageToEventHub(Marshal.PtrToStringAuto(apMessage));
+		        azure_SendMessageToEventHub(Marshal.PtrToStringAuto(apMessage)).GetAwaiter().GetResult();
             }
             catch (Exception e)
             {
@@ -152,7 +151,7 @@ namespace TextPipeAzure
         	InitLastError();
         	try
             {
-                createIoTDeviceConnection(Marshal.PtrToStringAuto(IoTHubConnection));
+                createIoTDeviceConnection(Marshal.PtrToStringAuto(IoTHubConnection)).GetAwaiter().GetResult();
             }
             catch (Exception e)
             {

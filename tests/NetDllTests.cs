@@ -4,8 +4,7 @@ using Xunit;
 
 namespace DllTests
 {
-    // Calls the DLLs' functions as the host program does: by name, strings in as native pointers,
-    // outputs through native buffers.
+    // Calls the DLLs' functions as the host does: by name, strings as native pointers.
     static class Host
     {
         public static object Call(string dll, string cls, string name, params object[] args) =>
@@ -15,8 +14,7 @@ namespace DllTests
 
         public static IntPtr Str(string s) => Marshal.StringToHGlobalAuto(s);
 
-        // A text buffer of the given capacity in characters, filled with non-zero bytes as a host's
-        // may be, with a zero character behind it; and its length, set to the capacity.
+        // A text buffer of capacity characters, not zero-filled, with a terminator behind; and its length.
         public static (IntPtr buffer, IntPtr length) Buffer(int capacity)
         {
             var buffer = Marshal.AllocHGlobal(capacity * 2 + 2);

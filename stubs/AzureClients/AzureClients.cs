@@ -95,7 +95,6 @@ namespace Microsoft.Azure
 
         internal Sender(string url) { this.url = url; }
 
-        // "Key=value" parts split by ';'; the value may hold '='.
         internal static Dictionary<string, string> Parse(string connectionString)
         {
             if (string.IsNullOrEmpty(connectionString))

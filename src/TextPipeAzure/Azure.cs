@@ -112,7 +112,7 @@ namespace TextPipeAzure
         	InitLastError();
         	try
             {
-                azure_disconnect();
+                azure_disconnect().GetAwaiter().GetResult();
             }
             catch (Exception e)
             {
@@ -174,7 +174,7 @@ namespace TextPipeAzure
             {
                 if (IoTHubDeviceClient != null)
                 {    
-	                IoTHubDeviceClient.CloseAsync();
+	                IoTHubDeviceClient.CloseAsync().GetAwaiter().GetResult();
             	}
             }
             catch (Exception e)

@@ -23,7 +23,7 @@ namespace TextPipeAzure
 
         static DeviceClient IoTHubDeviceClient;
 
-        static string sLastErrorMessage;
+        static string sLastErrorMessage = "";
         static int iLastError;
 
         #region Exported functions

@@ -164,6 +164,10 @@ namespace TextPipeAzure
         
         static async Task createIoTDeviceConnection(string IoTHubConnection)
 		{
+            if (IoTHubDeviceClient != null)
+            {
+                await IoTHubDeviceClient.CloseAsync();
+            }
             IoTHubDeviceClient = DeviceClient.CreateFromConnectionString(IoTHubConnection);
 		}
         
@@ -231,6 +235,7 @@ namespace TextPipeAzure
                 connectionStringBuilder.EntityPath = EhEntityPath;
             }
 
+            await azure_disconnect();
             eventHubClient = EventHubClient.CreateFromConnectionString(connectionStringBuilder.ToString());
         }
         

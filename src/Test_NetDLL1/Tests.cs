@@ -16,13 +16,13 @@ namespace Test_NetDLL1
             string pStr1 = Marshal.PtrToStringAuto(apStr1);
             string pStr2 = Marshal.PtrToStringAuto(apStr2);
 
-            string t = pStr1 + pStr2;
+            string sJoined = pStr1 + pStr2;
             // Capacity counts the terminator, so one slot is kept free; a capacity of 5 with
             // "abcdef" copies 4 characters and reports 5.
-            int ad = Math.Min(Marshal.ReadInt32(apResultLen) - 1, t.Length);
-            Marshal.Copy(t.ToCharArray(), 0, apResult, ad);
-            Marshal.WriteInt16(apResult, ad * 2, 0);
-            Marshal.WriteInt32(apResultLen, ad + 1);
+            int iCharsCopied = Math.Min(Marshal.ReadInt32(apResultLen) - 1, sJoined.Length);
+            Marshal.Copy(sJoined.ToCharArray(), 0, apResult, iCharsCopied);
+            Marshal.WriteInt16(apResult, iCharsCopied * 2, 0);
+            Marshal.WriteInt32(apResultLen, iCharsCopied + 1);
             return 0;            
         }        
     }

@@ -65,13 +65,13 @@ namespace TextPipeAzure
         {
             // The caller passes its buffer capacity in characters, including the terminator; one
             // slot is reserved for it, so capacity 10 copies at most 9 characters.
-            int ad = Math.Min(Marshal.ReadInt32(aErrorMesgLen) - 1, sLastErrorMessage.Length);
-            Marshal.Copy(sLastErrorMessage.ToCharArray(), 0, aErrorMsg, ad);
-            // Characters are UTF-16, so the two-byte terminator sits at byte offset ad*2.
-            Marshal.WriteInt16(aErrorMsg, ad * 2, 0);
+            int iCharsCopied = Math.Min(Marshal.ReadInt32(aErrorMesgLen) - 1, sLastErrorMessage.Length);
+            Marshal.Copy(sLastErrorMessage.ToCharArray(), 0, aErrorMsg, iCharsCopied);
+            // Characters are UTF-16, so the two-byte terminator sits at byte offset iCharsCopied*2.
+            Marshal.WriteInt16(aErrorMsg, iCharsCopied * 2, 0);
             // The length is written back as characters copied plus the terminator, so 9 copied
             // reports 10.
-            Marshal.WriteInt32(aErrorMesgLen, ad + 1);
+            Marshal.WriteInt32(aErrorMesgLen, iCharsCopied + 1);
             Marshal.WriteInt32(aErrorCode, iLastError);
         }
 

@@ -35,7 +35,7 @@ namespace TextPipeAzure
         private static void InitLastError()
         {
             sLastErrorMessage = "";
-            iLastError = 0;
+            iLastError = C_RETURN_OK;
         }
 
         private static void SetLastError(Exception aEx)
